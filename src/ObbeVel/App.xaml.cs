@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GarreTia;
+
+public partial class App : Application
+{
+}

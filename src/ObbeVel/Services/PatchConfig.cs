@@ -1,0 +1,10 @@
+namespace GarreTia.Services;
+
+public static class PatchConfig
+{
+    public const string PatchListUrl = "https://patch.gameserver.example/patchlist.json";
+    public const string GameExecutable = "metin2client.bin";
+    public const int MaxParallelDownloads = 4;
+    public const int DownloadTimeoutSeconds = 300;
+    public const int ManifestTimeoutSeconds = 30;
+}
