@@ -1,8 +1,10 @@
+using System;
+
 namespace GarreTia.Services;
 
 public static class PatchConfig
 {
-    public const string PatchListUrl = "https://patch.gameserver.example/patchlist.json";
+    public static string PatchListUrl => Environment.GetEnvironmentVariable("PATCHLIST_URL") ?? "https://patch.gameserver.example/patchlist.json";
     public const string GameExecutable = "metin2client.bin";
     public const int MaxParallelDownloads = 4;
     public const int DownloadTimeoutSeconds = 300;
