@@ -101,11 +101,11 @@ public partial class MainWindow : Window
     private void BtnPlay_Click(object sender, RoutedEventArgs e)
     {
         var dir = AppContext.BaseDirectory;
-        var gamePath = Path.Combine(dir, "metin2client.bin");
+        var gamePath = Path.Combine(dir, PatchConfig.GameExecutable);
 
         if (!File.Exists(gamePath))
         {
-            Log("HATA: Oyun dosyasi bulunamadi: metin2client.bin");
+            Log($"HATA: Oyun dosyasi bulunamadi: {PatchConfig.GameExecutable}");
             return;
         }
 

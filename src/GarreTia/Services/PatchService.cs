@@ -36,7 +36,7 @@ public class PatchService : IDisposable
     public PatchService(string clientDir)
     {
         _clientDir = clientDir;
-        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(300) };
+        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(PatchConfig.DownloadTimeoutSeconds) };
     }
 
     /// <summary>
@@ -102,7 +102,7 @@ public class PatchService : IDisposable
         try
         {
             using var req = new CancellationTokenSource();
-            req.CancelAfter(TimeSpan.FromSeconds(30));
+            req.CancelAfter(TimeSpan.FromSeconds(PatchConfig.ManifestTimeoutSeconds));
             using var combined = CancellationTokenSource.CreateLinkedTokenSource(ct, req.Token);
             var json = await _http.GetStringAsync(PatchConfig.PatchListUrl, combined.Token);
             return JsonSerializer.Deserialize<PatchManifest>(json, new JsonSerializerOptions
