@@ -101,9 +101,9 @@ public class PatchService : IDisposable
     {
         try
         {
-            using var req = new CancellationTokenSource();
-            req.CancelAfter(TimeSpan.FromSeconds(PatchConfig.ManifestTimeoutSeconds));
-            using var combined = CancellationTokenSource.CreateLinkedTokenSource(ct, req.Token);
+            using var timeout = new CancellationTokenSource();
+            timeout.CancelAfter(TimeSpan.FromSeconds(PatchConfig.ManifestTimeoutSeconds));
+            using var combined = CancellationTokenSource.CreateLinkedTokenSource(ct, timeout.Token);
             var json = await _http.GetStringAsync(PatchConfig.PatchListUrl, combined.Token);
             return JsonSerializer.Deserialize<PatchManifest>(json, new JsonSerializerOptions
             {
@@ -120,7 +120,7 @@ public class PatchService : IDisposable
     {
         var toUpdate = new List<PatchFileEntry>();
         var total = manifest.Files.Count;
-        var checked_ = 0;
+        var checkedCount = 0;
 
         foreach (var entry in manifest.Files)
         {
@@ -132,9 +132,9 @@ public class PatchService : IDisposable
 
             var localPath = Path.Combine(_clientDir, entry.Path.Replace('/', Path.DirectorySeparatorChar));
 
-            checked_++;
-            if (checked_ % 20 == 0)
-                Report(total, checked_, 0, 0, entry.Path, $"Kontrol ediliyor ({checked_}/{total})...");
+            checkedCount++;
+            if (checkedCount % 20 == 0)
+                Report(total, checkedCount, 0, 0, entry.Path, $"Kontrol ediliyor ({checkedCount}/{total})...");
 
             if (!File.Exists(localPath))
             {
